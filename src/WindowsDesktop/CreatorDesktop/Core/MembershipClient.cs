@@ -1,0 +1,449 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+
+namespace CreatorDesktop
+{
+    internal sealed partial class MembershipClient : IDisposable
+    {
+        public string CurrentVersion { get { return cj; } private set { cj = value; } }
+        public string MinimumVersion { get { return versionPolicy == null ? null : versionPolicy.minimum_version; } }
+        public string LatestVersion { get { return versionPolicy == null ? null : versionPolicy.latest_version; } }
+        public string RequiredReleaseId { get { return versionPolicy == null ? null : versionPolicy.release_id; } }
+        public long PolicyRevision { get { return versionPolicy == null ? -1 : versionPolicy.revision; } }
+        public MembershipCapabilities Capabilities { get { return ck; } private set { ck = value; } }
+        public bool UpdateRequired
+        {
+            get
+            {
+                return state.ServerUpdateRequired
+                    || (versionPolicy != null && VersionPolicyVerification.RequiresUpdate(versionPolicy, CurrentVersion));
+            }
+        }
+        public bool VersionPolicyValid
+        {
+            get
+            {
+                return !versionValidationFailed && versionPolicy != null &&
+                    Now >= versionPolicy.issued_at - 30 && Now < versionPolicy.expires_at &&
+                    DateTime.UtcNow.AddSeconds(30) >= state.VersionLastUtc;
+            }
+        }
+        public bool VersionReady { get { return VersionPolicyValid && !UpdateRequired; } }
+        public string VersionStatus
+        {
+            get
+            {
+                if (UpdateRequired)
+                    return "当前版本 " + CurrentVersion + " 必须更新" +
+                        (LatestVersion == null ? "" : "（最新 " + LatestVersion + "，最低支持 " + MinimumVersion + "）") +
+                        (RequiredReleaseId == null ? "；更新包暂不可用，请稍后重试" : "");
+                if (versionValidationFailed) return versionError ?? "版本策略核对失败，请重试";
+                if (versionPolicy == null) return versionError ?? "尚未取得可信版本策略，请连接会员服务重试";
+                if (DateTime.UtcNow.AddSeconds(30) < state.VersionLastUtc || Now < versionPolicy.issued_at - 30)
+                    return "系统时间异常，需重新核对版本策略";
+                if (Now >= versionPolicy.expires_at) return "版本策略缓存已过期，请联网刷新（最长5分钟）";
+                return "当前版本 " + CurrentVersion + " 可用" +
+                    (VersionPolicyVerification.ParseVersion(CurrentVersion) < VersionPolicyVerification.ParseVersion(LatestVersion) ? "，有新版本 " + LatestVersion : "");
+            }
+        }
+        private void ForgetOnlinePermission()
+        {
+            onlineConfirmed = false;
+            onlineWindowSeconds = 0;
+        }
+        private void AcceptOnlineLicense(string wire, long requestStarted)
+        {
+            MembershipLicense value = VerifyLicense(wire);
+            if (value.issued_at > Now + 30 || value.expires_at <= Now) throw new InvalidDataException("在线授权已过期或系统时间不正确，请校准时间后重试。");
+            double requestAge = (double)(Stopwatch.GetTimestamp() - requestStarted) / Stopwatch.Frequency;
+            double window = Math.Min(30, Math.Min((double)(value.expires_at - value.issued_at), (double)(value.expires_at - Now)));
+            if (requestAge >= window) throw new InvalidDataException("在线授权响应过晚，请重新核对。");
+            license = value;
+            state.SignedLicense = wire;
+            if (value.lease_mode == "online-device-v1") state.StrictOnlineLeaseSeen = true;
+            onlineRequestStarted = requestStarted;
+            onlineWindowSeconds = window;
+            onlineConfirmed = true;
+            try { Save(); }
+            catch { ForgetOnlinePermission(); throw; }
+            Phase = AccountPhase.Active;
+            Status = value.lease_mode == "online-device-v1"
+                ? "会员与在线使用权已核对。断网时暂停新操作，进度和结果仍可查看。"
+                : "会员已在线核对。服务器尚处旧版设备规则，本客户端每次新操作仍需联网核对。";
+            if (onlinePolicyKnown && onlineLegacyUntil > Now)
+                Status += "旧授权正在后台过渡，原设备可继续使用；换机需等待至 " + new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero).AddSeconds(onlineLegacyUntil).ToLocalTime().ToString("MM-dd HH:mm:ss") + "。";
+        }
+        private async Task RenewOnlineCoreAsync()
+        {
+            if (!Authenticated) throw new InvalidOperationException("尚未登录");
+            Status = "正在核对会员状态…";
+            long started = Stopwatch.GetTimestamp();
+            Dictionary<string, object> response = ResponseObject(await CallAsync("me/license/renew", "POST", new { creator_contract_privacy_accepted = state.CreatorContractPrivacyAccepted }, true, null));
+            if (response.ContainsKey("license_renewal_policy") && response["license_renewal_policy"] != null)
+                onlinePolicyKnown = ResponseInt(ResponseobjectChild(response, "license_renewal_policy"), "lease_seconds") == 600;
+            onlineLegacyUntil = response.ContainsKey("legacy_authority_until") && response["legacy_authority_until"] != null ? ResponseInt(response, "legacy_authority_until") : 0;
+            AcceptOnlineLicense(ResponseString(response, "license"), started);
+        }
+        public Task HeartbeatAsync() { return Serial(RenewOnlineCoreAsync); }
+        public Task DemandFreshAsync()
+        {
+            return Serial(async () =>
+            {
+                await TryRefreshPolicyCoreAsync();
+                if (time.Utc < state.LicenseIssuedAt) DeviceBlocked("系统时间早于本地授权记录，请校准时间后重试");
+                await TryLedgerCoreAsync();
+                if (!Authenticated) throw new InvalidOperationException("请先登录");
+                if (!HasOnlineAuthority) throw new InvalidOperationException("本次操作需要联网核对会员。");
+                await RenewOnlineCoreAsync();
+            });
+        }
+        public string DeviceRevocationNotice
+        {
+            get
+            {
+                return state.StrictOnlineLeaseSeen && onlinePolicyKnown && onlineLegacyUntil <= Now
+                    ? "解除不删除店铺数据；正在交接的使用权最多保留30秒。"
+                    : "解除不删除店铺数据。旧版授权仍可能有效，实际换机等待以服务器提示为准。";
+            }
+        }
+        public Task ResetPasswordAsync(string resetEmail, object proof)
+        {
+            return Serial(async () =>
+            {
+                if (Busy) throw new InvalidOperationException("上一个会员操作仍未核对完成。");
+                if (string.IsNullOrWhiteSpace(resetEmail)) throw new ArgumentException("请填写账号邮箱。");
+                if (state.ApiProofsDisabled) throw new InvalidOperationException("旧安全核验即将停用，请联系维护者发布新版。");
+                Status = "";
+                Busy = true;
+                try
+                {
+                    StringBuilder requestBody = new StringBuilder(serializer.Serialize(new l(resetEmail.Trim(), state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, proof)));
+                    await AddIntegritySealIfRequiredAsync("POST", "/api/me/reset-password", requestBody);
+                    Update(await SendHttpAsync(HttpMethod.Post, "/api/me/reset-password", requestBody.ToString(), new string[0]));
+                    Status = "重置码已发送。请检查邮箱，然后在这里设置新密码。";
+                }
+                catch (Exception e) { Status = e is TimeoutException ? "核验服务响应较慢，请稍后重试" : SanitizedMessage(e); throw; }
+                finally { Busy = false; }
+            });
+        }
+        private void ForgetResetSession(bool current, string message)
+        {
+            if (!current) return;
+            ClearSession();
+            Phase = AccountPhase.SignedOut;
+            Status = message;
+            try { Save(); }
+            catch (IOException e) { throw ResetCacheFailure(e); }
+            catch (UnauthorizedAccessException e) { throw ResetCacheFailure(e); }
+        }
+        private MembershipPasswordResetUnknown ResetCacheFailure(Exception error)
+        {
+            Status = "服务器可能已改密码，但本机登录状态保存失败。当前内存授权已清除；请先返回登录页，用新密码重新登录核对。本窗口不会再次发送或提交重置。";
+            return new MembershipPasswordResetUnknown(Status, error);
+        }
+        public Task<AlipayOrder> ReadAlipayOrderAsync(string id) { return ReadAlipayOrderCoreAsync(id); }
+        public Task CloseExpiredAlipayOrderAsync(string id)
+        {
+            return CallAsync("alipay/orders/" + id + "/cancel", "POST", new { }, true, null);
+        }
+        private string RememberedPasswordFile { get { return stateFile + ".saved-password"; } }
+        private byte[] PasswordEntropy { get { return Encoding.UTF8.GetBytes("Tellenor.saved-password.v1|" + trust.BaseUrl); } }
+        public RememberedPassword LoadRememberedPassword()
+        {
+            try
+            {
+                if (!File.Exists(RememberedPasswordFile)) return null;
+                return json.Deserialize<RememberedPassword>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(RememberedPasswordFile), PasswordEntropy, DataProtectionScope.CurrentUser)));
+            }
+            catch { return null; }
+        }
+        public void SaveRememberedPassword(string email, string password)
+        {
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password)) return;
+            byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(json.Serialize(new RememberedPassword { Email = email, Password = password })), PasswordEntropy, DataProtectionScope.CurrentUser);
+            Directory.CreateDirectory(Path.GetDirectoryName(RememberedPasswordFile));
+            string temp = RememberedPasswordFile + ".tmp";
+            try
+            {
+                File.WriteAllBytes(temp, data);
+                if (File.Exists(RememberedPasswordFile)) File.Replace(temp, RememberedPasswordFile, null);
+                else File.Move(temp, RememberedPasswordFile);
+            }
+            finally { if (File.Exists(temp)) File.Delete(temp); }
+        }
+        public void ForgetRememberedPassword()
+        {
+            if (File.Exists(RememberedPasswordFile)) File.Delete(RememberedPasswordFile);
+        }
+        private void InitializePolicyState(string currentVersion)
+        {
+            if (state == null) state = new MembershipLocalState { InstallationId = Guid.NewGuid().ToString("N") };
+            Assembly entry = Assembly.GetEntryAssembly() ?? typeof(MembershipClient).Assembly;
+            Version version = entry.GetName().Version;
+            CurrentVersion = currentVersion ?? new Version(version.Major, version.Minor, Math.Max(0, version.Build)).ToString(3);
+            VersionPolicyVerification.ParseVersion(CurrentVersion);
+            MembershipTrust.Channel(trust);
+            Capabilities = new MembershipCapabilities();
+            versionValidationFailed = state.VersionPolicyRejected;
+            if (versionValidationFailed) versionError = "上次版本策略核对失败，请联网重新核对";
+            if (string.IsNullOrEmpty(state.SignedVersionPolicy)) return;
+            try { versionPolicy = VersionPolicyVerification.Verify(state.SignedVersionPolicy, trust, state.VersionRevision, state.VersionRuleHash, state.VersionIssuedAt, VersionChannel, Now, false); }
+            catch (InvalidDataException) { versionValidationFailed = true; versionError = "本地版本策略无法核对，请联网刷新"; }
+        }
+        private string VersionChannel { get { return MembershipTrust.Channel(trust); } }
+        private async Task TryRefreshPolicyCoreAsync()
+        {
+            try { await RefreshPolicyCoreAsync(); }
+            catch (Exception) { if (!VersionPolicyValid) throw; }
+        }
+        private void RejectVersionPolicy(string message)
+        {
+            versionValidationFailed = true;
+            state.VersionPolicyRejected = true;
+            versionError = message;
+            try { Save(); }
+            catch (IOException)
+            {
+                // If its failure state cannot be persisted, keep it locked in
+                // memory instead of falling back to weaker locally cached policy.
+                versionError = message + "；失败状态保存失败，当前会话仍保持锁定";
+            }
+            catch (UnauthorizedAccessException)
+            {
+                versionError = message + "；失败状态无法写入，当前会话仍保持锁定";
+            }
+        }
+        public Task RefreshPolicyAsync() { return Serial(RefreshPolicyCoreAsync); }
+        private async Task RefreshPolicyCoreAsync()
+        {
+            Exception failure = null;
+            bool updated = false;
+            string updatedPolicy = null;
+            try
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                X509Certificate2Collection chain;
+                chain = new X509Certificate2Collection();
+                X509Certificate2 certificate = await GetCertificateAsync(chain);
+                string nonce = state.InstallationId + ":" + Guid.NewGuid().ToString("N");
+                byte[] response = await Http().GetByteArrayAsync(ServerPath("/api/app/version?installation_id=" + Uri.EscapeDataString(state.InstallationId) + "&channel=" + Uri.EscapeDataString(VersionChannel) + "&nonce=" + Uri.EscapeDataString(nonce) + "&observed_utc=" + Uri.EscapeDataString(DateTime.UtcNow.ToString("o"))));
+                if (response.Length <= 12 || response.Length > MaxResponseBytes) throw new InvalidDataException("版本策略大小异常");
+                long timestampEnd = time.ReserveCandidate();
+                int certificateLength = BigEndian(response, 0);
+                if (certificateLength <= 0 || certificateLength > response.Length - ResponseSealBytes - 4) throw new InvalidDataException("版本策略签名密钥无效");
+                byte[] certificateBytes = new byte[certificateLength];
+                Buffer.BlockCopy(response, 4, certificateBytes, 0, certificateLength);
+                X509Certificate2 responseCertificate = new X509Certificate2(certificateBytes);
+                VerifyResponseCertificate(responseCertificate);
+                long timestampStart = unchecked((long)BigEndian(response, 4 + certificateLength));
+                long timestampSkew = timestampStart - time.Observe(DateTime.UtcNow);
+                time.ConfirmCandidate(timestampEnd, timestampSkew);
+                if (timestampEnd - timestampStart > ResponseTimeoutSeconds) throw new InvalidDataException("版本策略响应时间异常");
+                using (RSACryptoServiceProvider provider = (RSACryptoServiceProvider)responseCertificate.PublicKey.Key)
+                {
+                    int startOffset = 4 + certificateLength + 8;
+                    int startLength;
+                    long verifiedStart = SafeGcm.VerifiedPayloadStart(provider, response, response.Length - ResponseSealBytes, ResponseSealBytes, startOffset, out startLength);
+                    state.ObserveVerifiedTimeRange(timestampStart);
+                    int endOffset = 4 + certificateLength + 12 + startLength + ResponseSealBytes;
+                    if (endOffset >= response.Length) throw new InvalidDataException("版本策略结束时间缺失");
+                    int endLength;
+                    long verifiedEnd = SafeGcm.VerifiedPayloadStart(provider, response, response.Length - ResponseSealBytes, ResponseSealBytes, endOffset, out endLength);
+                    state.ObserveVerifiedTimeRange(timestampEnd);
+                    long server = verifiedStart + timestampSkew;
+                    DateTime serverObservation = SnapshotTime.ServerNow(DateTime.UtcNow, server, SnapshotTime.MaxTimestampAgeSeconds);
+                    SnapshotTime.RecordServerObservation(ref state.VersionAnchorServerUtc, ref state.VersionAnchorMonotonicTicks, ref state.VersionLastUtc, serverObservation, watch.ElapsedTicks, DateTime.UtcNow);
+                    string body = UTF8Strict.Decode(response, 4 + certificateLength + 12, startLength - ResponseSealBytes);
+                    ClientVersionPolicy policy = VersionPolicyVerification.Verify(ResponseString(ResponseObject(body), "version_policy"), trust, state.VersionRevision, state.VersionRuleHash, state.VersionIssuedAt, VersionChannel, server);
+                    state.VersionPolicyRejected = false;
+                    versionPolicy = policy;
+                    versionValidationFailed = false;
+                    versionError = null;
+                    updatedPolicy = policy.wire;
+                    updated = true;
+                    if (Phase == AccountPhase.ServerUnavailable && license != null && IsFresh) Phase = AccountPhase.Active;
+                }
+            }
+            catch (InvalidDataException e) { failure = e; RejectVersionPolicy(SanitizedMessage(e)); }
+            catch (TimeoutException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "版本策略连接较慢，将继续使用未过期的已核对策略。"; }
+            catch (HttpRequestException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
+            catch (WebException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
+            catch (IOException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
+            catch (Exception e) { failure = e; RejectVersionPolicy("无法核对版本策略：" + SanitizedMessage(e)); }
+            state.VersionPolicyRejected = versionValidationFailed;
+            if (updated)
+            {
+                state.SignedVersionPolicy = updatedPolicy;
+                state.VersionRevision = versionPolicy.revision;
+                state.VersionRuleHash = versionPolicy.sha256;
+                state.VersionIssuedAt = versionPolicy.issued_at;
+            }
+            state.VersionPolicyFailure = versionValidationFailed ? versionError : null;
+            Save();
+            if (failure != null && !updated && license == null) throw failure;
+        }
+        public void DemandUpdateRelease(string releaseId, string releaseVersion, string releaseChannel)
+        {
+            if (!VersionPolicyValid) throw new InvalidOperationException(VersionStatus);
+            if (versionPolicy.release_id == null || releaseId != versionPolicy.release_id || releaseChannel != VersionChannel ||
+                VersionPolicyVerification.ParseVersion(releaseVersion) != VersionPolicyVerification.ParseVersion(versionPolicy.latest_version) ||
+                VersionPolicyVerification.ParseVersion(releaseVersion) < VersionPolicyVerification.ParseVersion(versionPolicy.minimum_version))
+                throw new InvalidDataException("升级包与当前有效版本策略不一致");
+        }
+        public Task ReadCapabilitiesAsync() { return Serial(ReadCapabilitiesCoreAsync); }
+        private async Task ReadCapabilitiesCoreAsync()
+        {
+            try
+            {
+                Dictionary<string, object> caps = ResponseObject(await CallAsync("app/capabilities", allowLockedPolicy: true), 8 * 1024);
+                Capabilities = new MembershipCapabilities(GetBool(caps, "create_account"), GetBool(caps, "reset_password"), GetBool(caps, "buy"), GetBool(caps, "feedback"), GetBool(caps, "manage_membership"), GetBool(caps, "open_update_page"), GetBool(caps, "auto_download_update"));
+            }
+            catch { Capabilities = new MembershipCapabilities(); }
+        }
+        public Task RegisterAsync(string email, string password)
+        {
+            return Serial(async () =>
+            {
+                var serverVerification = await DemandRegistrationVerificationProofAsync();
+                if (serverVerification.server_api_generation != 3)
+                    throw new InvalidDataException("创建账号核验协议不支持，请联系维护者发布新版。");
+                long submitted;
+                string signature = serverVerification.BuildRegistrationSignature(email, password, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, VersionChannel, out submitted);
+                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                if (time.Utc.Subtract(epoch).TotalSeconds - submitted > 300 ||
+                    time.Observe(DateTime.UtcNow).Subtract(epoch).TotalSeconds - submitted > 300)
+                    throw new InvalidDataException("因时间校准，注册核验已过期，请重新核对邮箱验证码。");
+                object data = new hm(email, password, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, CurrentVersion, state.CreatorContractPrivacyAccepted,
+                    new hn(serverVerification.server_api_generation, serverVerification.operation_id, submitted, signature));
+                string body = serializer.Serialize(data);
+                StringBuilder builder = new StringBuilder(body);
+                await AddIntegritySealIfRequiredAsync("POST", "/api/register", builder);
+                await AdvanceIntegrityCheckpointAsync();
+                Update(await SendHttpAsync(HttpMethod.Post, "/api/register", builder.ToString(), new string[0]));
+            });
+        }
+        public async Task<string> RequestRegistrationVerificationAsync(string email)
+        {
+            var serverProof = await DemandRegistrationVerificationProofAsync();
+            if (serverProof.server_api_generation != 3)
+                throw new InvalidDataException("创建账号核验协议不支持，请联系维护者发布新版。");
+            long submitted;
+            string signature = serverProof.BuildSignature(email, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, VersionChannel, out submitted);
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            if (time.Utc.Subtract(epoch).TotalSeconds - submitted > 300 ||
+                time.Observe(DateTime.UtcNow).Subtract(epoch).TotalSeconds - submitted > 300)
+                throw new InvalidDataException("因时间校准，注册核验已过期，请重新核对邮箱验证码。");
+            object data = new ho(email, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, CurrentVersion,
+                new hn(serverProof.server_api_generation, serverProof.operation_id, submitted, signature));
+            string body = serializer.Serialize(data);
+            StringBuilder builder = new StringBuilder(body);
+            await AddIntegritySealIfRequiredAsync("POST", "/api/register/verification-challenge", builder);
+            long observedCheckpoint = await AdvanceIntegrityCheckpointAsync();
+            Dictionary<string, object> response = ResponseObject(await SendHttpAsync(HttpMethod.Post, "/api/register/verification-challenge", builder.ToString(), new string[0]));
+            string receipt = ResponseString(response, "receipt_token");
+            if (Convert.ToBase64String(Encoding.UTF8.GetBytes(email.Trim().ToLowerInvariant())) != ResponseString(response, "email_b64") ||
+                ResponseString(response, "channel") != VersionChannel)
+                throw new InvalidDataException("服务器返回的验证码接收方未确认");
+            BindRegistrationVerification(email, receipt, observedCheckpoint);
+            return receipt;
+        }
+        public Task InitializeAsync()
+        {
+            return Serial(async () =>
+            {
+                if (license != null && state.LicenseIssuedAt <= Now && Now < license.expires_at)
+                {
+                    if (!HasOnlineAuthority) Phase = AccountPhase.ServerUnavailable;
+                    if (Authenticated) await HeartbeatAsync();
+                }
+                if (Authenticated)
+                    try { await TryRefreshPolicyCoreAsync(); await HeartbeatAsync(); }
+                    catch (TimeoutException e) { MarkServerUnavailable("会员服务响应过慢，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
+                    catch (HttpRequestException e) { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
+                    catch (WebException e) { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
+                    catch (IOException e) { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
+                    catch (ServerClockException e) { MarkServerUnavailable("会员服务时间异常，无法核对授权。进度与结果可查看。"); presentationFailure = e; }
+                    catch (JavaScriptException e) { MarkServerUnavailable("会员服务返回异常，无法核对授权（技术详情：" + SanitizedMessage(e) + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (License45Exception e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (LicenseDeviceException e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (LicenseServerBlockedException e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (TrustEnvelopeDecodeException e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (TrustVerificationException e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch (TrustStateException e) { MarkServerUnavailable("会员服务暂不可用，无法核对授权（" + e.Message + "）。进度与结果可查看。"); presentationFailure = e; }
+                    catch { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = null; throw; }
+                else
+                    try { await TryRefreshPolicyCoreAsync(); }
+                    catch (TimeoutException e) { Status = "版本策略连接较慢。"; presentationFailure = e; }
+                    catch (HttpRequestException e) { Status = "无法连接版本策略服务。"; presentationFailure = e; }
+                    catch (WebException e) { Status = "无法连接版本策略服务。"; presentationFailure = e; }
+                    catch (IOException e) { Status = "无法连接版本策略服务。"; presentationFailure = e; }
+                    catch (ServerClockException e) { Status = "版本策略服务时间异常。"; presentationFailure = e; }
+                    catch (JavaScriptException e) { Status = "版本策略服务返回异常。"; presentationFailure = e; }
+                    catch (License45Exception e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (LicenseDeviceException e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (LicenseServerBlockedException e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (TrustEnvelopeDecodeException e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (TrustVerificationException e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (TrustStateException e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                    catch (Exception e) { Status = "版本策略服务暂不可用。"; presentationFailure = e; }
+                if (Authenticated) await ReadCapabilitiesCoreAsync();
+            });
+        }
+        private sealed class ClosurePreviewStep
+        {
+            public AccountClosurePreview result;
+            public MembershipClient owner;
+            public async Task RunAsync()
+            {
+                if (!owner.Authenticated) throw new InvalidOperationException("请先登录要注销的软件账号。");
+                result = owner.json.Deserialize<AccountClosurePreview>(await owner.CallAsync("me/account-closure-preview", "GET", null, true, null));
+                if (result == null || result.policy_version != ClosurePolicy)
+                    throw new InvalidDataException("注销规则尚未提供或版本不兼容，未允许注销。");
+            }
+        }
+
+        private sealed class ClosureChallengeStep
+        {
+            public MembershipClient owner;
+            public string password;
+            public async Task RunAsync()
+            {
+                if (!owner.Authenticated) throw new InvalidOperationException("请先登录要注销的软件账号。");
+                if (owner.ClosurePending) throw new InvalidOperationException("上次注销结果未核对，请先查询结果。");
+                MembershipClient client = owner;
+                Dictionary<string, object> response = client.ResponseObject(await owner.CallAsync(
+                    "me/account-closure-challenges", "POST", new j<string>(password), true, null));
+                string policy = ResponseString(response, "policy_version");
+                if (policy != ClosurePolicy) throw new InvalidDataException("注销规则版本不一致。");
+                AccountClosureReceipt value = new AccountClosureReceipt
+                {
+                    Account = owner.Account,
+                    Challenge = ResponseString(response, "challenge_id"),
+                    Receipt = ResponseString(response, "receipt_token"),
+                    Policy = policy,
+                    Key = Guid.NewGuid().ToString("N"),
+                    Stage = "challenge_ready",
+                    CreatedUtc = DateTime.UtcNow
+                };
+                owner.SaveClosure(value);
+            }
+        }
+
+        private sealed partial class n
+        {
+            public MembershipClient ga;
+            public string password;
+            public string code;
+        }
+    }
+}
