@@ -4,5 +4,5 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace CreatorDesktop {
- internal enum AccountPhase{SignedOut,SignedIn,NoMembership,Expired,Active,ServiceUnavailable,SessionExpired}
+ internal enum AccountPhase{SignedOut,SignedIn,NoMembership,Expired,Active,ServiceUnavailable,SessionExpired,Ready=Active,IdentityReady=NoMembership,RegisteredUnsubscribed=Expired,ServerUnavailable=ServiceUnavailable}
 }

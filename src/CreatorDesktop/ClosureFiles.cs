@@ -20,5 +20,19 @@ namespace CreatorDesktop {
         public string Key;
         public string Stage;
         public DateTime CreatedUtc;
+        public string Confirmation;
+        public string LedgerVersion;
+        public string LoginEpochCode;
+        public string PreviewBinding;
+        public string PreviousChallenge;
+        public DateTime CheckedUtc;
+        public bool AccountDeleted;
+    }
+    internal sealed class AccountClosureChallenge {
+        public string Receipt;
+        public string Challenge;
+        public string LedgerVersion;
+        public string PreviewBinding;
+        public string PreviousChallenge;
     }
 }

@@ -255,10 +255,6 @@ namespace CreatorDesktop {
         public string MembershipExpiry { get; private set; }
         public bool DeviceLimitReached { get; private set; }
         public bool HasSavedSession { get { return !string.IsNullOrEmpty(state.RefreshToken); } }
-        private async Task Serial(Func<Task> action) {
-            await sessionGate.WaitAsync().ConfigureAwait(false);
-            try { await action().ConfigureAwait(false); } finally { sessionGate.Release(); }
-        }
         public string Status { get; private set; }
         public static bool CommercialBuild { get { return false; } }
 
@@ -379,54 +375,8 @@ namespace CreatorDesktop {
             object string_value; if (!value.TryGetValue(key, out string_value) || !(string_value is string) || string.IsNullOrWhiteSpace((string)string_value)) throw new InvalidDataException("会员响应缺少必要字段：" + key);
             return (string)string_value;
         }
-        public async Task<string> CallAsync(string path, string method, object body, bool authenticated, string key) {
-            var req = CreateRequest(new HttpMethod(method), path, body, authenticated ? state.AccessToken : null, key);
-            var res = await http.SendAsync(req);
-            var text = await res.Content.ReadAsStringAsync();
-            if (!res.IsSuccessStatusCode) {
-                Dictionary<string, string> error;
-                try { error = json.Deserialize<Dictionary<string, string>>(text); } catch { error = null; }
-                throw new HttpRequestException(error != null && error.ContainsKey("error") && !string.IsNullOrEmpty(error["error"]) ? error["error"] : "会员服务请求失败");
-            }
-            return text;
-        }
-        public Task LoginAsync(string email, string password) {
-            return Serial(async () => {
-            if (ClosurePending) throw new InvalidOperationException("有未完成的注销记录，请先在软件账号中核对服务器结果");
-            var res = await http.SendAsync(CreateRequest(HttpMethod.Post, "/api/login", new { email, password, device = state.DeviceId, installation = state.InstallationId }, null, null));
-            var body = await res.Content.ReadAsStringAsync();
-            Dictionary<string, object> error = null;
-            if (!res.IsSuccessStatusCode) try { error = json.Deserialize<Dictionary<string, object>>(body); } catch { }
-            if (res.IsSuccessStatusCode) ClearLoginDeviceLock();
-            else if (error != null && error.ContainsKey("device_locked")) {
-                AcceptLoginDeviceLock(checked((int)LoginInteger(error, "retry_seconds")), LoginInteger(error, "unlock_at_unix"));
-                throw new HttpRequestException(LoginDeviceStatusText);
-            }
-            else throw new HttpRequestException(error != null && error.ContainsKey("error") && !string.IsNullOrEmpty(error["error"] as string) ? (string)error["error"] : "登录失败");
-            var result = ResponseObject(VerifySigned(body, trust.LicenseKeyId, trust.LicensePublicXml));
-            var user = ResponseString(result, "account_id"); var refresh = ResponseString(result, "refresh_token");
-            state.AccessToken = ResponseString(result, "access_token"); state.RefreshToken = refresh; state.AccountId = user; state.DeviceId = null; Save();
-            var identity = await CallAsync("/api/me", "GET", null, true, null);
-            var entitlement = await CallAsync("/api/entitlement", "GET", null, true, null);
-            state.DeviceId = ResponseString(ResponseObject(VerifySigned(identity, trust.LicenseKeyId, trust.LicensePublicXml)), "device_id");
-            CacheLicense(VerifySigned(entitlement, trust.LicenseKeyId, trust.LicensePublicXml));
-            state.SignedLicense = entitlement; state.RefreshToken = refresh; Save();
-            Authenticated = true;
-            Phase = LicenseReady ? AccountPhase.Ready : AccountPhase.SignedIn;
-            Status = LicenseReady ? "会员有效" : "账号已登录但暂无可用会员";
-            Email = email;
-            await ReadIdentityAsync();
-            await ReadEntitlementAsync();
-            });
-        }
-        private async Task ReadIdentityAsync() {
-            var result = ResponseObject(VerifySigned(await CallAsync("/api/me", "GET", null, true, null), trust.LicenseKeyId, trust.LicensePublicXml));
-            Email = ResponseString(result, "email");
-        }
         private async Task ReadEntitlementAsync() {
-            var entitlement = await CallAsync("/api/entitlement", "GET", null, true, null);
-            CacheLicense(VerifySigned(entitlement, trust.LicenseKeyId, trust.LicensePublicXml));
-            state.SignedLicense = entitlement; Save();
+            await RefreshAsync();
         }
         public Task RefreshLicenseAsync() { return Serial(RefreshCoreAsync); }
         private async Task RefreshCoreAsync() {
@@ -454,11 +404,6 @@ namespace CreatorDesktop {
             license = null; state.SignedLicense = null; state.AccessToken = null;
             state.RefreshToken = null; state.AccountId = null; state.DeviceId = null; Authenticated = false; Email = null; MembershipExpiry = null; DeviceLimitReached = false;
         }
-        public async Task<string> CreateOrderAsync(string plan) {
-            var text = await CallAsync("/api/order/create", "POST", new { plan }, true, null);
-            var value = ResponseObject(text);
-            return ResponseString(value, "order");
-        }
         public Task LogoutAsync() {
             return Serial(async () => {
                 try { await CallAsync("/api/logout", "POST", new { refresh_token = state.RefreshToken }, false, null); } catch { }
@@ -482,7 +427,7 @@ namespace CreatorDesktop {
             return Serial(async () => {
                 await RefreshCoreAsync();
                 ClientVersionPolicy policy;
-                if (!VersionReady || Authenticated || !TryReadVersionPolicy(out policy) ||
+                if (!VersionReady || !Authenticated || !TryReadVersionPolicy(out policy) ||
                     VersionDecision(policy, "BatchStudio", VersionComponent(), UpdateChannel()) != VersionUpdateDecision.Allow)
                     throw new InvalidOperationException("会员授权或当前版本未通过服务端及互锁子组件核验，暂不能管理设备。");
                 await action();

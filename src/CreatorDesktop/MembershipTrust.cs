@@ -20,12 +20,13 @@ internal sealed class MembershipTrust{
 }
 internal sealed class MembershipLocalState{public string InstallationId,AccountId,DeviceId,AccessToken,RefreshToken,SignedLicense;public DateTime LastUtc;public string AlipayAccount,AlipayPlan,AlipayKey,AlipayOrderId,OrderAccount,OrderPlan,OrderKey,OrderId;
  public string SignedVersionPolicy,VersionRuleHash;public long VersionRevision,VersionIssuedAt;public DateTime VersionLastUtc;public bool VersionPolicyRejected,ServerUpdateRequired;
+ public string ClientInstanceId;public ulong SessionEpoch;public DateTime LoginChangedUtc;public long LastRefreshedAt,LicenseIssuedAt;public bool CreatorContractPrivacyAccepted;
  public long RejectedVersionRevision;public string RejectedClientVersion;public MembershipPendingDeviceChange[] PendingDeviceChanges;public bool StrictOnlineLeaseSeen;}
 internal sealed class MembershipSigned{public string key_id,algorithm,payload,signature;}
 internal sealed class MembershipLicense{public string account_id,device_id;public string[] features;public long issued_at,expires_at,authorization_version;public string lease_mode;public int lease_seconds;}
 internal sealed class MembershipApiFailure:Exception{public int Status;public string Code;public int RetryAfterSeconds;public long LockedUntilUnix;public MembershipApiFailure(int status,string code,string message,int retryAfterSeconds=0,long lockedUntilUnix=0):base(message){Status=status;Code=code;RetryAfterSeconds=retryAfterSeconds;LockedUntilUnix=lockedUntilUnix;}}
-internal sealed class MembershipDevice{public string Id,Name;public bool Active,IsCurrent;public long Created;public bool? CanReactivate;}
-internal sealed class MembershipPendingDeviceChange{public string Account,Device,Key;}
+internal sealed class MembershipDevice{public string Id,Name;public bool Active,IsCurrent;public long Created;public bool? CanReactivate;public string id{get{return Id;}set{Id=value;}}public string device_label{get{return Name;}set{Name=value;}}public bool this_device{get{return IsCurrent;}set{IsCurrent=value;}}public string status,last_seen_at,revoked_at,finished_at;public bool this_email,capacity_counted;}
+internal sealed class MembershipPendingDeviceChange{public string Account,Device,Key,InstallationId,ClientInstanceId,Operation,OperationId;public int StateCode;public ulong SessionEpoch;}
 internal static class MembershipInstallationIdentity{
  public static string Resolve(string root,string service,string legacy){
   Uri serviceUri=new Uri(service);

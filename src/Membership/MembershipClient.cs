@@ -74,7 +74,7 @@ namespace CreatorDesktop
             finally { sessionGate.Release(); }
         }
 
-        private async Task<string> CallAsync(string path, string method, object body, bool authenticated = false, string key = null)
+        internal async Task<string> CallAsync(string path, string method, object body = null, bool authenticated = false, string key = null)
         {
             using (var request = new HttpRequestMessage(new HttpMethod(method), MembershipRequestRoute.Resolve(trust.BaseUrl, trust.UpdateBaseUrl, path, method, authenticated)))
             {

@@ -103,12 +103,6 @@ namespace CreatorDesktop
             var created = json.Deserialize<Dictionary<string, object>>(text); state.OrderId = Convert.ToString(created["id"]); Save(); return text;
         }
 
-        public async Task LogoutAsync()
-        {
-            try { if (HasSavedSession) await CallAsync("auth/logout", "POST", new { }, true); }
-            finally { ClearSession(); Save(); Phase = AccountPhase.SignedOut; Status = "软件账号已退出；店铺会话保留"; }
-        }
-
         private Task GuardIdentityAsync(Func<Task> action)
         {
             Func<Task> guarded = async delegate ()

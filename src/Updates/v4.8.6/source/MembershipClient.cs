@@ -53,10 +53,6 @@ namespace CreatorDesktop
             }
             return devices.ToArray();
         }
-        public Task DeactivateDeviceAsync(string id)
-        {
-            return DeviceOperationAsync(() => DeactivateDeviceOperationAsync(id));
-        }
         async Task DeactivateDeviceOperationAsync(string id)
         {
             if (!DeviceIdValid(id)) throw new InvalidOperationException("请先选择有效设备。");

@@ -15,6 +15,9 @@ namespace CreatorDesktop
 {
     internal sealed partial class MembershipClient : IDisposable
     {
+        private string cj;
+        private MembershipCapabilities ck;
+        private Exception presentationFailure;
         public string CurrentVersion { get { return cj; } private set { cj = value; } }
         public string MinimumVersion { get { return versionPolicy == null ? null : versionPolicy.minimum_version; } }
         public string LatestVersion { get { return versionPolicy == null ? null : versionPolicy.latest_version; } }
@@ -100,7 +103,7 @@ namespace CreatorDesktop
             return Serial(async () =>
             {
                 await TryRefreshPolicyCoreAsync();
-                if (time.Utc < state.LicenseIssuedAt) DeviceBlocked("系统时间早于本地授权记录，请校准时间后重试");
+                if (Now < state.LicenseIssuedAt) DeviceBlocked("系统时间早于本地授权记录，请校准时间后重试");
                 await TryLedgerCoreAsync();
                 if (!Authenticated) throw new InvalidOperationException("请先登录");
                 if (!HasOnlineAuthority) throw new InvalidOperationException("本次操作需要联网核对会员。");
@@ -115,26 +118,6 @@ namespace CreatorDesktop
                     ? "解除不删除店铺数据；正在交接的使用权最多保留30秒。"
                     : "解除不删除店铺数据。旧版授权仍可能有效，实际换机等待以服务器提示为准。";
             }
-        }
-        public Task ResetPasswordAsync(string resetEmail, object proof)
-        {
-            return Serial(async () =>
-            {
-                if (Busy) throw new InvalidOperationException("上一个会员操作仍未核对完成。");
-                if (string.IsNullOrWhiteSpace(resetEmail)) throw new ArgumentException("请填写账号邮箱。");
-                if (state.ApiProofsDisabled) throw new InvalidOperationException("旧安全核验即将停用，请联系维护者发布新版。");
-                Status = "";
-                Busy = true;
-                try
-                {
-                    StringBuilder requestBody = new StringBuilder(serializer.Serialize(new l(resetEmail.Trim(), state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, proof)));
-                    await AddIntegritySealIfRequiredAsync("POST", "/api/me/reset-password", requestBody);
-                    Update(await SendHttpAsync(HttpMethod.Post, "/api/me/reset-password", requestBody.ToString(), new string[0]));
-                    Status = "重置码已发送。请检查邮箱，然后在这里设置新密码。";
-                }
-                catch (Exception e) { Status = e is TimeoutException ? "核验服务响应较慢，请稍后重试" : SanitizedMessage(e); throw; }
-                finally { Busy = false; }
-            });
         }
         private void ForgetResetSession(bool current, string message)
         {
@@ -201,11 +184,6 @@ namespace CreatorDesktop
             catch (InvalidDataException) { versionValidationFailed = true; versionError = "本地版本策略无法核对，请联网刷新"; }
         }
         private string VersionChannel { get { return MembershipTrust.Channel(trust); } }
-        private async Task TryRefreshPolicyCoreAsync()
-        {
-            try { await RefreshPolicyCoreAsync(); }
-            catch (Exception) { if (!VersionPolicyValid) throw; }
-        }
         private void RejectVersionPolicy(string message)
         {
             versionValidationFailed = true;
@@ -224,74 +202,6 @@ namespace CreatorDesktop
             }
         }
         public Task RefreshPolicyAsync() { return Serial(RefreshPolicyCoreAsync); }
-        private async Task RefreshPolicyCoreAsync()
-        {
-            Exception failure = null;
-            bool updated = false;
-            string updatedPolicy = null;
-            try
-            {
-                Stopwatch watch = Stopwatch.StartNew();
-                X509Certificate2Collection chain;
-                chain = new X509Certificate2Collection();
-                X509Certificate2 certificate = await GetCertificateAsync(chain);
-                string nonce = state.InstallationId + ":" + Guid.NewGuid().ToString("N");
-                byte[] response = await Http().GetByteArrayAsync(ServerPath("/api/app/version?installation_id=" + Uri.EscapeDataString(state.InstallationId) + "&channel=" + Uri.EscapeDataString(VersionChannel) + "&nonce=" + Uri.EscapeDataString(nonce) + "&observed_utc=" + Uri.EscapeDataString(DateTime.UtcNow.ToString("o"))));
-                if (response.Length <= 12 || response.Length > MaxResponseBytes) throw new InvalidDataException("版本策略大小异常");
-                long timestampEnd = time.ReserveCandidate();
-                int certificateLength = BigEndian(response, 0);
-                if (certificateLength <= 0 || certificateLength > response.Length - ResponseSealBytes - 4) throw new InvalidDataException("版本策略签名密钥无效");
-                byte[] certificateBytes = new byte[certificateLength];
-                Buffer.BlockCopy(response, 4, certificateBytes, 0, certificateLength);
-                X509Certificate2 responseCertificate = new X509Certificate2(certificateBytes);
-                VerifyResponseCertificate(responseCertificate);
-                long timestampStart = unchecked((long)BigEndian(response, 4 + certificateLength));
-                long timestampSkew = timestampStart - time.Observe(DateTime.UtcNow);
-                time.ConfirmCandidate(timestampEnd, timestampSkew);
-                if (timestampEnd - timestampStart > ResponseTimeoutSeconds) throw new InvalidDataException("版本策略响应时间异常");
-                using (RSACryptoServiceProvider provider = (RSACryptoServiceProvider)responseCertificate.PublicKey.Key)
-                {
-                    int startOffset = 4 + certificateLength + 8;
-                    int startLength;
-                    long verifiedStart = SafeGcm.VerifiedPayloadStart(provider, response, response.Length - ResponseSealBytes, ResponseSealBytes, startOffset, out startLength);
-                    state.ObserveVerifiedTimeRange(timestampStart);
-                    int endOffset = 4 + certificateLength + 12 + startLength + ResponseSealBytes;
-                    if (endOffset >= response.Length) throw new InvalidDataException("版本策略结束时间缺失");
-                    int endLength;
-                    long verifiedEnd = SafeGcm.VerifiedPayloadStart(provider, response, response.Length - ResponseSealBytes, ResponseSealBytes, endOffset, out endLength);
-                    state.ObserveVerifiedTimeRange(timestampEnd);
-                    long server = verifiedStart + timestampSkew;
-                    DateTime serverObservation = SnapshotTime.ServerNow(DateTime.UtcNow, server, SnapshotTime.MaxTimestampAgeSeconds);
-                    SnapshotTime.RecordServerObservation(ref state.VersionAnchorServerUtc, ref state.VersionAnchorMonotonicTicks, ref state.VersionLastUtc, serverObservation, watch.ElapsedTicks, DateTime.UtcNow);
-                    string body = UTF8Strict.Decode(response, 4 + certificateLength + 12, startLength - ResponseSealBytes);
-                    ClientVersionPolicy policy = VersionPolicyVerification.Verify(ResponseString(ResponseObject(body), "version_policy"), trust, state.VersionRevision, state.VersionRuleHash, state.VersionIssuedAt, VersionChannel, server);
-                    state.VersionPolicyRejected = false;
-                    versionPolicy = policy;
-                    versionValidationFailed = false;
-                    versionError = null;
-                    updatedPolicy = policy.wire;
-                    updated = true;
-                    if (Phase == AccountPhase.ServerUnavailable && license != null && IsFresh) Phase = AccountPhase.Active;
-                }
-            }
-            catch (InvalidDataException e) { failure = e; RejectVersionPolicy(SanitizedMessage(e)); }
-            catch (TimeoutException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "版本策略连接较慢，将继续使用未过期的已核对策略。"; }
-            catch (HttpRequestException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
-            catch (WebException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
-            catch (IOException e) { failure = e; versionValidationFailed = !VersionPolicyValid; versionError = "无法到达版本服务，将继续使用未过期的已核对策略。"; }
-            catch (Exception e) { failure = e; RejectVersionPolicy("无法核对版本策略：" + SanitizedMessage(e)); }
-            state.VersionPolicyRejected = versionValidationFailed;
-            if (updated)
-            {
-                state.SignedVersionPolicy = updatedPolicy;
-                state.VersionRevision = versionPolicy.revision;
-                state.VersionRuleHash = versionPolicy.sha256;
-                state.VersionIssuedAt = versionPolicy.issued_at;
-            }
-            state.VersionPolicyFailure = versionValidationFailed ? versionError : null;
-            Save();
-            if (failure != null && !updated && license == null) throw failure;
-        }
         public void DemandUpdateRelease(string releaseId, string releaseVersion, string releaseChannel)
         {
             if (!VersionPolicyValid) throw new InvalidOperationException(VersionStatus);
@@ -301,62 +211,6 @@ namespace CreatorDesktop
                 throw new InvalidDataException("升级包与当前有效版本策略不一致");
         }
         public Task ReadCapabilitiesAsync() { return Serial(ReadCapabilitiesCoreAsync); }
-        private async Task ReadCapabilitiesCoreAsync()
-        {
-            try
-            {
-                Dictionary<string, object> caps = ResponseObject(await CallAsync("app/capabilities", allowLockedPolicy: true), 8 * 1024);
-                Capabilities = new MembershipCapabilities(GetBool(caps, "create_account"), GetBool(caps, "reset_password"), GetBool(caps, "buy"), GetBool(caps, "feedback"), GetBool(caps, "manage_membership"), GetBool(caps, "open_update_page"), GetBool(caps, "auto_download_update"));
-            }
-            catch { Capabilities = new MembershipCapabilities(); }
-        }
-        public Task RegisterAsync(string email, string password)
-        {
-            return Serial(async () =>
-            {
-                var serverVerification = await DemandRegistrationVerificationProofAsync();
-                if (serverVerification.server_api_generation != 3)
-                    throw new InvalidDataException("创建账号核验协议不支持，请联系维护者发布新版。");
-                long submitted;
-                string signature = serverVerification.BuildRegistrationSignature(email, password, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, VersionChannel, out submitted);
-                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                if (time.Utc.Subtract(epoch).TotalSeconds - submitted > 300 ||
-                    time.Observe(DateTime.UtcNow).Subtract(epoch).TotalSeconds - submitted > 300)
-                    throw new InvalidDataException("因时间校准，注册核验已过期，请重新核对邮箱验证码。");
-                object data = new hm(email, password, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, CurrentVersion, state.CreatorContractPrivacyAccepted,
-                    new hn(serverVerification.server_api_generation, serverVerification.operation_id, submitted, signature));
-                string body = serializer.Serialize(data);
-                StringBuilder builder = new StringBuilder(body);
-                await AddIntegritySealIfRequiredAsync("POST", "/api/register", builder);
-                await AdvanceIntegrityCheckpointAsync();
-                Update(await SendHttpAsync(HttpMethod.Post, "/api/register", builder.ToString(), new string[0]));
-            });
-        }
-        public async Task<string> RequestRegistrationVerificationAsync(string email)
-        {
-            var serverProof = await DemandRegistrationVerificationProofAsync();
-            if (serverProof.server_api_generation != 3)
-                throw new InvalidDataException("创建账号核验协议不支持，请联系维护者发布新版。");
-            long submitted;
-            string signature = serverProof.BuildSignature(email, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, VersionChannel, out submitted);
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            if (time.Utc.Subtract(epoch).TotalSeconds - submitted > 300 ||
-                time.Observe(DateTime.UtcNow).Subtract(epoch).TotalSeconds - submitted > 300)
-                throw new InvalidDataException("因时间校准，注册核验已过期，请重新核对邮箱验证码。");
-            object data = new ho(email, state.InstallationId, state.IdentitySequence, state.InstallationCreatedUtc, CurrentVersion,
-                new hn(serverProof.server_api_generation, serverProof.operation_id, submitted, signature));
-            string body = serializer.Serialize(data);
-            StringBuilder builder = new StringBuilder(body);
-            await AddIntegritySealIfRequiredAsync("POST", "/api/register/verification-challenge", builder);
-            long observedCheckpoint = await AdvanceIntegrityCheckpointAsync();
-            Dictionary<string, object> response = ResponseObject(await SendHttpAsync(HttpMethod.Post, "/api/register/verification-challenge", builder.ToString(), new string[0]));
-            string receipt = ResponseString(response, "receipt_token");
-            if (Convert.ToBase64String(Encoding.UTF8.GetBytes(email.Trim().ToLowerInvariant())) != ResponseString(response, "email_b64") ||
-                ResponseString(response, "channel") != VersionChannel)
-                throw new InvalidDataException("服务器返回的验证码接收方未确认");
-            BindRegistrationVerification(email, receipt, observedCheckpoint);
-            return receipt;
-        }
         public Task InitializeAsync()
         {
             return Serial(async () =>
@@ -364,10 +218,10 @@ namespace CreatorDesktop
                 if (license != null && state.LicenseIssuedAt <= Now && Now < license.expires_at)
                 {
                     if (!HasOnlineAuthority) Phase = AccountPhase.ServerUnavailable;
-                    if (Authenticated) await HeartbeatAsync();
+                    if (Authenticated) await RenewOnlineCoreAsync();
                 }
                 if (Authenticated)
-                    try { await TryRefreshPolicyCoreAsync(); await HeartbeatAsync(); }
+                    try { await TryRefreshPolicyCoreAsync(); await RenewOnlineCoreAsync(); }
                     catch (TimeoutException e) { MarkServerUnavailable("会员服务响应过慢，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
                     catch (HttpRequestException e) { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
                     catch (WebException e) { MarkServerUnavailable("无法核对会员，暂不能新开操作。进度与结果可查看。"); presentationFailure = e; }
@@ -444,6 +298,108 @@ namespace CreatorDesktop
             public MembershipClient ga;
             public string password;
             public string code;
+        }
+
+        private sealed class j<T>
+        {
+            public T password;
+            public j(T password) { this.password = password; }
+        }
+
+        private enum VersionUpdateDecision { Allow, UpdateRequired }
+        private bool HasOnlineAuthority { get { return OnlineLeaseReady; } }
+        private void MarkServerUnavailable(string message)
+        {
+            ForgetOnlinePermission();
+            Phase = AccountPhase.ServerUnavailable;
+            Status = message;
+        }
+        private static string SanitizedMessage(Exception e)
+        {
+            string message = (e.Message ?? "").Split(new[] { '\r', '\n' })[0];
+            return message.Length > 200 ? message.Substring(0, 200) : message;
+        }
+        private void DeviceBlocked(string message)
+        {
+            ForgetOnlinePermission();
+            throw new InvalidOperationException(message);
+        }
+        private async Task TryLedgerCoreAsync()
+        {
+            if (!ClosurePending) return;
+            // The record stays on failure, so Demand keeps blocking.
+            try { await ReconcileClosureAsync(); }
+            catch (Exception) { }
+        }
+        private void EnsurePolicyVerified()
+        {
+            if (versionValidationFailed) ForgetOnlinePermission();
+        }
+        private async Task<bool> ValidateVersionPolicyAsync(bool requireFresh)
+        {
+            string saved = null;
+            if (File.Exists(stateFile))
+                try { saved = json.Deserialize<MembershipLocalState>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(stateFile), null, DataProtectionScope.CurrentUser))).AccountId; }
+                catch (Exception e) when (!(e is OutOfMemoryException)) { return false; }
+            bool unchanged = (saved ?? "") == (state.AccountId ?? "");
+            try { if (requireFresh) await RefreshPolicyCoreAsync(); else await TryRefreshPolicyCoreAsync(); }
+            catch (MembershipApiFailure) { }
+            catch (InvalidDataException) { }
+            catch (IOException) { }
+            return unchanged;
+        }
+        private void ValidateVersionPolicyFreshness()
+        {
+            if (!VersionPolicyValid) ForgetOnlinePermission();
+        }
+        private async Task ValidateOnlinePolicyAsync(bool force)
+        {
+            if (!force && onlinePolicyKnown) return;
+            try { await ReadCapabilitiesCoreAsync(); }
+            catch (MembershipApiFailure) { }
+            catch (InvalidDataException) { }
+        }
+        private async Task<bool> TryRefreshAsync()
+        {
+            if (!HasSavedSession) return false;
+            try
+            {
+                Dictionary<string, object> refreshed = ResponseObject(await CallAsync("auth/refresh", "POST", new { refresh_token = state.RefreshToken }, false, null));
+                string access = ResponseString(refreshed, "access_token"), refresh = ResponseString(refreshed, "refresh_token");
+                state.AccessToken = access; state.RefreshToken = refresh; Save();
+                return true;
+            }
+            catch (MembershipApiFailure) { return false; }
+            catch (InvalidDataException) { return false; }
+        }
+        private void ValidatePinsAndState()
+        {
+            if (!Authenticated || string.IsNullOrEmpty(state.AccountId) || string.IsNullOrEmpty(state.AccessToken)) throw new InvalidOperationException("请先登录软件账号");
+        }
+        private bool TryReadVersionPolicy(out ClientVersionPolicy policy)
+        {
+            policy = versionPolicy;
+            return VersionPolicyValid;
+        }
+        private static VersionUpdateDecision VersionDecision(ClientVersionPolicy policy, string product, string component, string channel)
+        {
+            if (!string.Equals(policy.product, product, StringComparison.OrdinalIgnoreCase) || policy.channel != channel ||
+                VersionPolicyVerification.RequiresUpdate(policy, component)) return VersionUpdateDecision.UpdateRequired;
+            return VersionUpdateDecision.Allow;
+        }
+        private string VersionComponent() { return CurrentVersion; }
+        private string UpdateChannel() { return VersionChannel; }
+        private static int ResponseInt(Dictionary<string, object> value, string key)
+        {
+            object raw;
+            if (!value.TryGetValue(key, out raw) || !(raw is int || raw is long) || Convert.ToInt64(raw) < int.MinValue || Convert.ToInt64(raw) > int.MaxValue) throw new InvalidDataException("会员响应缺少必要字段：" + key);
+            return Convert.ToInt32(raw);
+        }
+        private static Dictionary<string, object> ResponseobjectChild(Dictionary<string, object> value, string key)
+        {
+            object raw;
+            if (!value.TryGetValue(key, out raw) || !(raw is Dictionary<string, object>)) throw new InvalidDataException("会员响应缺少必要字段：" + key);
+            return (Dictionary<string, object>)raw;
         }
     }
 }
