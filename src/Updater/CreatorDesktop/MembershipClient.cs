@@ -11,7 +11,7 @@ namespace CreatorDesktop
     {
         public async Task RefreshAsync()
         {
-            string json = await CallAsync("me/entitlements", "GET");
+            string json = await CallAsync("me/entitlements", "GET", null, true);
             var r = ResponseObject(json);
             MembershipExpiry = ResponseString(r, "expires_at");
             string status = ResponseString(r, "status");
@@ -94,7 +94,7 @@ namespace CreatorDesktop
             { state.OrderAccount = state.AccountId; state.OrderPlan = plan; state.OrderKey = Guid.NewGuid().ToString("N"); state.OrderId = null; Save(); }
             if (!string.IsNullOrEmpty(state.OrderId))
             {
-                string old = await CallAsync("orders/" + state.OrderId, "GET");
+                string old = await CallAsync("orders/" + state.OrderId, "GET", null, true);
                 var dict = json.Deserialize<Dictionary<string, object>>(old);
                 if (Convert.ToString(dict["status"]) == "pending") return old;
                 state.OrderKey = Guid.NewGuid().ToString("N"); state.OrderId = null; Save();
