@@ -22,8 +22,10 @@ namespace StandIn {
         readonly string keyId, privateXml;
         Signer(string keyId, string privateXml) { this.keyId = keyId; this.privateXml = privateXml; }
         static string KeyFile(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "keys", name + ".xml"); }
-        public static Signer Release() { return new Signer(ReleaseKeyId, File.ReadAllText(KeyFile("release"))); }
-        public static Signer Root() { return new Signer(RootKeyId, File.ReadAllText(KeyFile("approval-root"))); }
+        // A key file is a comment line, then the key as RSA XML.
+        static string Key(string name) { return File.ReadAllLines(KeyFile(name)).Last(line => line.StartsWith("<RSAKeyValue>", StringComparison.Ordinal)); }
+        public static Signer Release() { return new Signer(ReleaseKeyId, Key("release")); }
+        public static Signer Root() { return new Signer(RootKeyId, Key("approval-root")); }
         public Signer As(string otherKeyId) { return new Signer(otherKeyId, privateXml); }
         public string PublicXml() {
             using (var rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(privateXml); return rsa.ToXmlString(false); }

@@ -22,8 +22,14 @@ namespace CreatorDesktop {
         }
         public void Dispose() { Service.Dispose(); }
 
+        static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "batchstudio-tests-" + Guid.NewGuid().ToString("N"));
+        static StandInFixture() {
+            EventHandler cleanUp = (sender, e) => { try { Directory.Delete(TempRoot, true); } catch (IOException) { } };
+            AppDomain.CurrentDomain.ProcessExit += cleanUp;
+            AppDomain.CurrentDomain.DomainUnload += cleanUp;
+        }
         internal static string TempFolder() {
-            string folder = Path.Combine(Path.GetTempPath(), "batchstudio-tests", Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(TempRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }

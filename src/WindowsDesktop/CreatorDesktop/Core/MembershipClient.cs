@@ -73,6 +73,7 @@ namespace CreatorDesktop
             if (requestAge >= window) throw new InvalidDataException("在线授权响应过晚，请重新核对。");
             license = value;
             state.SignedLicense = wire;
+            state.LicenseIssuedAt = value.issued_at;
             if (value.lease_mode == "online-device-v1") state.StrictOnlineLeaseSeen = true;
             onlineRequestStarted = requestStarted;
             onlineWindowSeconds = window;
