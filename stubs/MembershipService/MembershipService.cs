@@ -136,6 +136,15 @@ namespace StandIn {
                 { "release_authorization", release.ReleaseAuthorization }, { "release_key_authorization", release.KeyAuthorization },
                 { "policy_revision", PolicyRevision }, { "issued_at", now }, { "expires_at", now + 600 } };
         }
+        // The version policy as the update service signs it at request time (valid 300 s).
+        public Dictionary<string, object> VersionPolicy(string channel) {
+            long now = Now;
+            return new Dictionary<string, object> {
+                { "policy_id", "batchstudio-version-policy" }, { "product", "batchstudio" }, { "revision", PolicyRevision }, { "channel", channel },
+                { "os", "windows" }, { "arch", "x64" }, { "minimum_version", MinimumVersion }, { "latest_version", LatestVersion },
+                { "release_id", release != null && channel == Channel ? release.Id : null }, { "message", "" }, { "mandatory", false },
+                { "issued_at", now }, { "expires_at", now + 300 } };
+        }
         public string SignedReleaseManifest() { lock (gate) return releaseKey.Sign(ReleaseManifest()); }
 
         void Serve(HttpListener running) {
@@ -234,11 +243,7 @@ namespace StandIn {
             if (method == "GET" && route == "client/version-policy") {
                 string channel = query["channel"];
                 if (channel != "stable" && channel != "preview") return Reply.Error(400, "CHANNEL_UNKNOWN", "更新频道无效");
-                return new Reply { Body = json.Deserialize<object>(releaseKey.Sign(new Dictionary<string, object> {
-                    { "policy_id", "batchstudio-version-policy" }, { "product", "batchstudio" }, { "revision", PolicyRevision }, { "channel", channel },
-                    { "os", "windows" }, { "arch", "x64" }, { "minimum_version", MinimumVersion }, { "latest_version", LatestVersion },
-                    { "release_id", release != null && channel == Channel ? release.Id : null }, { "message", "" }, { "mandatory", false },
-                    { "issued_at", now }, { "expires_at", now + 300 } })) };
+                return new Reply { Body = json.Deserialize<object>(releaseKey.Sign(VersionPolicy(channel))) };
             }
             if (method == "GET" && route.StartsWith("client/releases/", StringComparison.Ordinal)) {
                 if (release == null || route != "client/releases/" + release.Id) return Reply.Error(404, "RELEASE_NOT_FOUND", "没有这个发布");

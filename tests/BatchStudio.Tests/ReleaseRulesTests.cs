@@ -56,6 +56,21 @@ namespace CreatorDesktop {
         }
 
         [Fact]
+        public void Version_policy_must_be_signed_current_and_never_replayed() {
+            var policy = standIn.Service.VersionPolicy("stable");
+            long revision = (long)policy["revision"];
+            Func<string, long, string, ClientVersionPolicy> verify = (wire, highest, rules) => VersionPolicyVerification.Verify(wire, standIn.Trust, highest, rules, 0, "stable", Now, true);
+            var accepted = verify(Signer.Release().Sign(policy), revision, null);
+            Assert.Equal("4.8.7", accepted.latest_version);
+            Assert.Throws<InvalidDataException>(() => verify(Signer.Root().As(Signer.ReleaseKeyId).Sign(policy), 0, null));
+            Assert.Contains("重放", Assert.Throws<InvalidDataException>(() => verify(Signer.Release().Sign(policy), revision + 1, null)).Message);
+            policy["minimum_version"] = "4.8.7";
+            Assert.Contains("不能改变规则", Assert.Throws<InvalidDataException>(() => verify(Signer.Release().Sign(policy), revision, VersionPolicyVerification.RuleHash(accepted))).Message);
+            policy["issued_at"] = Now - 400; policy["expires_at"] = Now - 100;
+            Assert.Throws<InvalidDataException>(() => verify(Signer.Release().Sign(policy), 0, null));
+        }
+
+        [Fact]
         public void Security_state_refuses_a_replayed_revision_and_a_policy_downgrade() {
             string workspace = StandInFixture.TempFolder();
             long revision = standIn.Service.PolicyRevision;
