@@ -533,8 +533,8 @@ namespace CreatorDesktop {
                 } catch (Exception) {
                     ClearDevicePending(new MembershipPendingDeviceChange { Account = state.AccountId, Device = id, InstallationId = state.InstallationId, SessionEpoch = epoch, ClientInstanceId = state.ClientInstanceId, OperationId = operation, Operation = "deactivate" }); Save(); throw;
                 }
+                ClearDevicePending(new MembershipPendingDeviceChange { Account = state.AccountId, Device = id, InstallationId = state.InstallationId, SessionEpoch = epoch, ClientInstanceId = state.ClientInstanceId, OperationId = operation, Operation = "deactivate" }); Save();
                 if (id == state.DeviceId) {
-                    ClearDevicePending(new MembershipPendingDeviceChange { Account = state.AccountId, Device = id, InstallationId = state.InstallationId, SessionEpoch = epoch, ClientInstanceId = state.ClientInstanceId, OperationId = operation, Operation = "deactivate" }); Save();
                     ForgetDeviceLicense();
                 }
                 else Status = "设备已解除；请查看“管理登录设备”的最终结果";

@@ -126,8 +126,7 @@ namespace CreatorDesktop {
                 Assert.Equal(2, devices.Count(d => d.Active));
                 var other = devices.Single(d => !d.IsCurrent);
                 await first.DeactivateDeviceAsync(other.Id);
-                Assert.Equal(other.Id, first.PendingDeviceDeactivationId);
-                await first.ReadDevicesAsync();
+                // A confirmed deactivation leaves no pending change behind to block new work.
                 Assert.Null(first.PendingDeviceDeactivationId);
                 await second.ReadDevicesAsync();
                 Assert.StartsWith("当前电脑的设备授权已解除", second.Status);

@@ -219,7 +219,6 @@ namespace CreatorDesktop
                 if (license != null && state.LicenseIssuedAt <= Now && Now < license.expires_at)
                 {
                     if (!HasOnlineAuthority) Phase = AccountPhase.ServerUnavailable;
-                    if (Authenticated) await RenewOnlineCoreAsync();
                 }
                 if (Authenticated)
                     try { await TryRefreshPolicyCoreAsync(); await RenewOnlineCoreAsync(); }
