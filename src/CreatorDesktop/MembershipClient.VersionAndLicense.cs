@@ -15,15 +15,13 @@ namespace CreatorDesktop
 {
     internal sealed partial class MembershipClient : IDisposable
     {
-        private string cj;
-        private MembershipCapabilities ck;
         private Exception presentationFailure;
-        public string CurrentVersion { get { return cj; } private set { cj = value; } }
+        public string CurrentVersion { get; private set; }
         public string MinimumVersion { get { return versionPolicy == null ? null : versionPolicy.minimum_version; } }
         public string LatestVersion { get { return versionPolicy == null ? null : versionPolicy.latest_version; } }
         public string RequiredReleaseId { get { return versionPolicy == null ? null : versionPolicy.release_id; } }
         public long PolicyRevision { get { return versionPolicy == null ? -1 : versionPolicy.revision; } }
-        public MembershipCapabilities Capabilities { get { return ck; } private set { ck = value; } }
+        public MembershipCapabilities Capabilities { get; private set; }
         public bool UpdateRequired
         {
             get
@@ -69,7 +67,7 @@ namespace CreatorDesktop
             MembershipLicense value = VerifyLicense(wire);
             if (value.issued_at > Now + 30 || value.expires_at <= Now) throw new InvalidDataException("在线授权已过期或系统时间不正确，请校准时间后重试。");
             double requestAge = (double)(Stopwatch.GetTimestamp() - requestStarted) / Stopwatch.Frequency;
-            double window = Math.Min(30, Math.Min((double)(value.expires_at - value.issued_at), (double)(value.expires_at - Now)));
+            double window = Math.Min(OnlineWindowSeconds, Math.Min((double)(value.expires_at - value.issued_at), (double)(value.expires_at - Now)));
             if (requestAge >= window) throw new InvalidDataException("在线授权响应过晚，请重新核对。");
             license = value;
             state.SignedLicense = wire;
@@ -94,7 +92,7 @@ namespace CreatorDesktop
             long started = Stopwatch.GetTimestamp();
             Dictionary<string, object> response = ResponseObject(await CallAsync("me/license/renew", "POST", new { creator_contract_privacy_accepted = state.CreatorContractPrivacyAccepted }, true, null));
             if (response.ContainsKey("license_renewal_policy") && response["license_renewal_policy"] != null)
-                onlinePolicyKnown = ResponseInt(ResponseobjectChild(response, "license_renewal_policy"), "lease_seconds") == 600;
+                onlinePolicyKnown = ResponseInt(ResponseObjectChild(response, "license_renewal_policy"), "lease_seconds") == 600;
             onlineLegacyUntil = response.ContainsKey("legacy_authority_until") && response["legacy_authority_until"] != null ? ResponseInt(response, "legacy_authority_until") : 0;
             AcceptOnlineLicense(ResponseString(response, "license"), started);
         }
@@ -107,7 +105,7 @@ namespace CreatorDesktop
                 if (Now < state.LicenseIssuedAt) DeviceBlocked("系统时间早于本地授权记录，请校准时间后重试");
                 await TryLedgerCoreAsync();
                 if (!Authenticated) throw new InvalidOperationException("请先登录");
-                if (!HasOnlineAuthority) throw new InvalidOperationException("本次操作需要联网核对会员。");
+                if (!OnlineLeaseReady) throw new InvalidOperationException("本次操作需要联网核对会员。");
                 await RenewOnlineCoreAsync();
             });
         }
@@ -218,7 +216,7 @@ namespace CreatorDesktop
             {
                 if (license != null && state.LicenseIssuedAt <= Now && Now < license.expires_at)
                 {
-                    if (!HasOnlineAuthority) Phase = AccountPhase.ServerUnavailable;
+                    if (!OnlineLeaseReady) Phase = AccountPhase.ServerUnavailable;
                 }
                 if (Authenticated)
                     try { await TryRefreshPolicyCoreAsync(); await RenewOnlineCoreAsync(); }
@@ -274,9 +272,8 @@ namespace CreatorDesktop
             {
                 if (!owner.Authenticated) throw new InvalidOperationException("请先登录要注销的软件账号。");
                 if (owner.ClosurePending) throw new InvalidOperationException("上次注销结果未核对，请先查询结果。");
-                MembershipClient client = owner;
-                Dictionary<string, object> response = client.ResponseObject(await owner.CallAsync(
-                    "me/account-closure-challenges", "POST", new j<string>(password), true, null));
+                Dictionary<string, object> response = owner.ResponseObject(await owner.CallAsync(
+                    "me/account-closure-challenges", "POST", new { password }, true, null));
                 string policy = ResponseString(response, "policy_version");
                 if (policy != ClosurePolicy) throw new InvalidDataException("注销规则版本不一致。");
                 AccountClosureReceipt value = new AccountClosureReceipt
@@ -293,21 +290,14 @@ namespace CreatorDesktop
             }
         }
 
-        private sealed partial class n
+        private sealed class ClosureConfirmStep
         {
-            public MembershipClient ga;
+            public MembershipClient owner;
             public string password;
             public string code;
         }
 
-        private sealed class j<T>
-        {
-            public T password;
-            public j(T password) { this.password = password; }
-        }
-
         private enum VersionUpdateDecision { Allow, UpdateRequired }
-        private bool HasOnlineAuthority { get { return OnlineLeaseReady; } }
         private void MarkServerUnavailable(string message)
         {
             ForgetOnlinePermission();
@@ -387,15 +377,13 @@ namespace CreatorDesktop
                 VersionPolicyVerification.RequiresUpdate(policy, component)) return VersionUpdateDecision.UpdateRequired;
             return VersionUpdateDecision.Allow;
         }
-        private string VersionComponent() { return CurrentVersion; }
-        private string UpdateChannel() { return VersionChannel; }
         private static int ResponseInt(Dictionary<string, object> value, string key)
         {
             object raw;
             if (!value.TryGetValue(key, out raw) || !(raw is int || raw is long) || Convert.ToInt64(raw) < int.MinValue || Convert.ToInt64(raw) > int.MaxValue) throw new InvalidDataException("会员响应缺少必要字段：" + key);
             return Convert.ToInt32(raw);
         }
-        private static Dictionary<string, object> ResponseobjectChild(Dictionary<string, object> value, string key)
+        private static Dictionary<string, object> ResponseObjectChild(Dictionary<string, object> value, string key)
         {
             object raw;
             if (!value.TryGetValue(key, out raw) || !(raw is Dictionary<string, object>)) throw new InvalidDataException("会员响应缺少必要字段：" + key);

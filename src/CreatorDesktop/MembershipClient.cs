@@ -428,7 +428,7 @@ namespace CreatorDesktop {
                 await RefreshCoreAsync();
                 ClientVersionPolicy policy;
                 if (!VersionReady || !Authenticated || !TryReadVersionPolicy(out policy) ||
-                    VersionDecision(policy, "BatchStudio", VersionComponent(), UpdateChannel()) != VersionUpdateDecision.Allow)
+                    VersionDecision(policy, "BatchStudio", CurrentVersion, VersionChannel) != VersionUpdateDecision.Allow)
                     throw new InvalidOperationException("会员授权或当前版本未通过服务端及互锁子组件核验，暂不能管理设备。");
                 await action();
             });
