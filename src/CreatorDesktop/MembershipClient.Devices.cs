@@ -39,8 +39,8 @@ namespace CreatorDesktop
             }
             if (!complete) throw new InvalidDataException("设备历史较多，列表尚未完整取得，暂不执行变更。");
             if (devices.Count(x => x.IsCurrent) > 1) throw new InvalidDataException("当前电脑对应多条设备记录，请联系软件提供方核对。");
-            MembershipDevice current2 = devices.FirstOrDefault(x => x.Id == state.DeviceId);
-            if (current2 != null && !current2.Active || !string.IsNullOrEmpty(state.DeviceId) && !devices.Any(x => x.Id == state.DeviceId)) { ForgetDeviceLicense(); Save(); Status = "当前电脑的设备授权已解除。请在管理设备中核对后，再选择使用当前电脑。"; }
+            MembershipDevice currentDevice = devices.FirstOrDefault(x => x.Id == state.DeviceId);
+            if (currentDevice != null && !currentDevice.Active || !string.IsNullOrEmpty(state.DeviceId) && !devices.Any(x => x.Id == state.DeviceId)) { ForgetDeviceLicense(); Save(); Status = "当前电脑的设备授权已解除。请在管理设备中核对后，再选择使用当前电脑。"; }
             MembershipPendingDeviceChange pending = PendingDeviceChange;
             if (pending != null)
             {

@@ -14,9 +14,9 @@ internal sealed partial class MembershipClient:IDisposable{
  private async Task ReadCapabilitiesCoreAsync(){
   Capabilities=new MembershipCapabilities();
   onlinePolicyKnown=false;
-  JavaScriptSerializer r=json;var d=r.Deserialize<Dictionary<string,object>>(await CallAsync("client/bootstrap","GET",null,false));
+  var d=json.Deserialize<Dictionary<string,object>>(await CallAsync("client/bootstrap","GET",null,false));
   Dictionary<string,object> policy=d.TryGetValue("online_lease_policy",out var policyRaw)?policyRaw as Dictionary<string,object>:null;long legacyUntil;
-  if(policy!=null&&policy.TryGetValue("lease_seconds",out var leaseSeconds)&&Convert.ToString(leaseSeconds)=="30"&&policy.TryGetValue("legacy_until",out var untilRaw)&&long.TryParse(Convert.ToString(untilRaw),out legacyUntil)&&legacyUntil>=0&&legacyUntil<=253402300799L){this.onlinePolicyKnown=true;onlineLegacyUntil=legacyUntil;}
+  if(policy!=null&&policy.TryGetValue("lease_seconds",out var leaseSeconds)&&Convert.ToString(leaseSeconds)=="30"&&policy.TryGetValue("legacy_until",out var untilRaw)&&long.TryParse(Convert.ToString(untilRaw),out legacyUntil)&&legacyUntil>=0&&legacyUntil<=253402300799L){onlinePolicyKnown=true;onlineLegacyUntil=legacyUntil;}
   Dictionary<string,object> requirements=d.TryGetValue("registration",out var rawRegistration)?rawRegistration as Dictionary<string,object>:null;
   if(requirements==null) throw new InvalidDataException("会员服务尚未提供注册能力说明");
   if(!requirements.TryGetValue("mode",out var rawMode)||!requirements.TryGetValue("email_verification_required",out var rawVerification)||!(rawVerification is bool)||!requirements.TryGetValue("password_min_length",out var rawPassword))
@@ -24,7 +24,7 @@ internal sealed partial class MembershipClient:IDisposable{
   string mode=Convert.ToString(rawMode);int minPassword=Convert.ToInt32(rawPassword);
   if(mode!="email_verification"||!(bool)rawVerification||minPassword<1||minPassword>128)
    throw new InvalidDataException("注册必须验证邮箱；会员服务注册能力配置不一致");
-  bool? emailDeliveryConfigured=null;if(requirements.TryGetValue("email_delivery_configured",out var rawDelivery)&&rawDelivery is bool){bool configured=(bool)rawDelivery;emailDeliveryConfigured=configured;}
+  bool? emailDeliveryConfigured=null;if(requirements.TryGetValue("email_delivery_configured",out var rawDelivery)&&rawDelivery is bool){emailDeliveryConfigured=(bool)rawDelivery;}
   string emailDeliveryMode=requirements.TryGetValue("email_delivery_mode",out var rawDeliveryMode)&&rawDeliveryMode is string?(string)rawDeliveryMode:null;
   Capabilities=new MembershipCapabilities{Known=true,RegistrationMode=mode,EmailVerificationRequired=true,PasswordMinLength=minPassword,EmailDeliveryConfigured=emailDeliveryConfigured,EmailDeliveryMode=emailDeliveryMode};
  }

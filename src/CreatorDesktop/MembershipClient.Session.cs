@@ -11,8 +11,8 @@ namespace CreatorDesktop
     {
         public async Task RefreshAsync()
         {
-            string json = await CallAsync("me/entitlements", "GET", null, true);
-            var r = ResponseObject(json);
+            string text = await CallAsync("me/entitlements", "GET", null, true);
+            var r = ResponseObject(text);
             MembershipExpiry = ResponseString(r, "expires_at");
             string status = ResponseString(r, "status");
             if (status != "active" && status != "expired") throw new InvalidDataException("会员状态无法识别，未继续使用旧授权");
@@ -35,17 +35,17 @@ namespace CreatorDesktop
             }
             if (string.IsNullOrEmpty(state.DeviceId))
             {
-                string dj;
+                string enrolled;
                 try
                 {
-                    dj = await CallAsync("me/devices", "POST", new { installation_id = state.InstallationId, device_name = Environment.MachineName }, true, Guid.NewGuid().ToString("N"));
+                    enrolled = await CallAsync("me/devices", "POST", new { installation_id = state.InstallationId, device_name = Environment.MachineName }, true, Guid.NewGuid().ToString("N"));
                 }
                 catch (MembershipApiFailure f)
                 {
                     if (f.Code == "DEVICE_LIMIT") DeviceLimitReached = true;
                     throw;
                 }
-                var device = ResponseObject(dj); state.DeviceId = ResponseString(device, "id"); DeviceLimitReached = false;
+                var device = ResponseObject(enrolled); state.DeviceId = ResponseString(device, "id"); DeviceLimitReached = false;
                 Save();
             }
             long refreshStarted = Stopwatch.GetTimestamp();

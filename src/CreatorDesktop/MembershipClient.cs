@@ -372,8 +372,8 @@ namespace CreatorDesktop {
             } catch (InvalidDataException) { throw; } catch (Exception e) when (!(e is OutOfMemoryException)) { throw new InvalidDataException("会员响应结果格式无效", e); }
         }
         private static string ResponseString(Dictionary<string, object> value, string key) {
-            object string_value; if (!value.TryGetValue(key, out string_value) || !(string_value is string) || string.IsNullOrWhiteSpace((string)string_value)) throw new InvalidDataException("会员响应缺少必要字段：" + key);
-            return (string)string_value;
+            object raw; if (!value.TryGetValue(key, out raw) || !(raw is string) || string.IsNullOrWhiteSpace((string)raw)) throw new InvalidDataException("会员响应缺少必要字段：" + key);
+            return (string)raw;
         }
         private async Task ReadEntitlementAsync() {
             await RefreshAsync();
@@ -421,7 +421,7 @@ namespace CreatorDesktop {
         }
         public string PendingDeviceDeactivationId { get { var pending = PendingDeviceChange; return pending == null ? null : pending.Device; } }
         private static bool DeviceIdValid(string value) {
-            return System.Text.RegularExpressions.Regex.IsMatch(value ?? "", @"\A[a-f0-9]{32}\z");
+            return Regex.IsMatch(value ?? "", @"\A[a-f0-9]{32}\z");
         }
         private Task DeviceOperationAsync(Func<Task> action) {
             return Serial(async () => {
@@ -448,7 +448,7 @@ namespace CreatorDesktop {
             var currentEmail = ResponseString(result, "current_email");
             var currentStage = ResponseString(result, "current_stage");
             if (account != state.AccountId || (current != state.DeviceId && (state.DeviceId != null || currentStage != "limited")) ||
-                !System.Text.RegularExpressions.Regex.IsMatch(expected, @"\A(0|[1-9][0-9]*)\z"))
+                !Regex.IsMatch(expected, @"\A(0|[1-9][0-9]*)\z"))
                 throw new InvalidDataException("设备数量或账号元数据无效");
             var devices = json.Deserialize<MembershipDevice[]>(text);
             if (devices == null) throw new InvalidDataException("设备列表缺少结果");
@@ -507,8 +507,8 @@ namespace CreatorDesktop {
                 }
                 if (string.IsNullOrWhiteSpace(state.RefreshToken) || string.IsNullOrWhiteSpace(state.AccountId) || !DeviceIdValid(state.DeviceId))
                     throw new InvalidDataException("本机缺少登录状态或设备标识");
-                var operationBytes = System.Security.Cryptography.RandomNumberGenerator.Create(); var raw = new byte[32];
-                operationBytes.GetBytes(raw); var operation = BitConverter.ToString(raw).Replace("-", "").ToLowerInvariant();
+                var random = RandomNumberGenerator.Create(); var raw = new byte[32];
+                random.GetBytes(raw); var operation = BitConverter.ToString(raw).Replace("-", "").ToLowerInvariant();
                 ulong epoch = state.SessionEpoch == ulong.MaxValue ? 1UL : state.SessionEpoch + 1UL;
                 var body = new { account = state.AccountId, device = id, installation_id = state.InstallationId,
                     session_epoch = epoch, client_instance_id = state.ClientInstanceId, operation_id = operation };
@@ -546,8 +546,8 @@ namespace CreatorDesktop {
                     string.IsNullOrWhiteSpace(state.InstallationId)) throw new InvalidDataException("本机缺少登录状态");
                 var existing = PendingDeviceChange;
                 if (existing == null) {
-                    var raw = System.Security.Cryptography.RandomNumberGenerator.Create(); var bytes = new byte[32];
-                    raw.GetBytes(bytes); var operation = BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+                    var random = RandomNumberGenerator.Create(); var bytes = new byte[32];
+                    random.GetBytes(bytes); var operation = BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
                     var request = new { account = state.AccountId, refresh_token = state.RefreshToken,
                         installation_id = state.InstallationId, client_instance_id = state.ClientInstanceId,
                         operation_id = operation };

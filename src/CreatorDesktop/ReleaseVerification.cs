@@ -191,7 +191,7 @@ namespace CreatorDesktop {
             client.DemandUpdateRelease(release.id, release.version, release.channel);
             if (release.policy_revision != client.PolicyRevision)
                 throw new InvalidDataException("升级清单策略修订已变化，请重新检查更新");
-            string workspace = System.IO.Directory.GetParent(Path.GetFullPath(directory)).FullName;
+            string workspace = Directory.GetParent(Path.GetFullPath(directory)).FullName;
             ReleaseSecurityState.Accept(workspace, pins, wire, current);
             string sub = Path.Combine(directory, release.id);
             Directory.CreateDirectory(sub);

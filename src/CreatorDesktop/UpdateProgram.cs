@@ -57,7 +57,7 @@ static class UpdateProgram{
     }
    return 0;
   }catch(Exception ex){
-   try{string temp=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BatchStudio","Workspace");Directory.CreateDirectory(temp);string error=Path.Combine(temp,"update-rejected-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N")+".json");File.WriteAllText(error,new JavaScriptSerializer().Serialize(new{stage="rejected_before_install",updated_utc=DateTime.UtcNow,error=ex.Message}));}catch{}
+   try{string workspace=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BatchStudio","Workspace");Directory.CreateDirectory(workspace);string rejected=Path.Combine(workspace,"update-rejected-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N")+".json");File.WriteAllText(rejected,new JavaScriptSerializer().Serialize(new{stage="rejected_before_install",updated_utc=DateTime.UtcNow,error=ex.Message}));}catch{}
    MessageBox.Show(ex.Message,"Batch Studio 更新未开始",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;
   }
  }
